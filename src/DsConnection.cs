@@ -43,9 +43,6 @@ namespace ValraLin.SqlOrm
                 s = s.Add("Initial Catalog", Database);
                 s = s.Add("Integrated Security", IntegratedSecurity);
                 s = s.Add("Persist Security Info", PersistSecurityInfo);
-                // The second "Initial Catalog" add repeats the first; the catalog appears twice
-                // whenever Database is set.
-                s = s.Add("Initial Catalog", Database);
                 s = s.Add("User ID", UserName);
                 s = s.Add("Password", Password);
                 s = s.Add("Connect Timeout", ConnectionTimeout);
