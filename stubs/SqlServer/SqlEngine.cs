@@ -99,7 +99,7 @@ namespace SqlServerStandIn
             // no (max) in a type, so it is kept as (-1).
             bool identityKey = key.Count == 1 && columns.Any(c => c.Identity && c.Name.Equals(key[0], StringComparison.OrdinalIgnoreCase));
             var ddl = new StringBuilder($"CREATE TABLE [{name}] (");
-            ddl.Append(string.Join(", ", columns.Select(c => identityKey && c.Identity ? $"[{c.Name}] INTEGER PRIMARY KEY" : $"[{c.Name}] {Regex.Replace(c.Type, @"\(\s*max\s*\)", "(-1)", RegexOptions.IgnoreCase)}{(c.NotNull ? " NOT NULL" : "")}")));
+            ddl.Append(string.Join(", ", columns.Select(c => identityKey && c.Identity ? $"[{c.Name}] INTEGER PRIMARY KEY" : $"[{c.Name}] {SqliteType(c.Type)}{(c.NotNull ? " NOT NULL" : "")}")));
             if (key.Count > 0 && !identityKey)
                 ddl.Append(", PRIMARY KEY (" + string.Join(", ", key.Select(k => $"[{k}]")) + ")");
             Run(ddl.Append(")").ToString(), null);
@@ -165,6 +165,8 @@ namespace SqlServerStandIn
                 parameters["@p" + i] = values[i];
             Run($"INSERT INTO sys.{table} VALUES ({string.Join(", ", parameters.Keys)})", parameters);
         }
+
+        private static string SqliteType(string declared) => Regex.Replace(declared, @"\(\s*max\s*\)", "(-1)", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// SQL Server's catalog values (system_type_id, max_length, precision, scale) for a
