@@ -13,6 +13,7 @@ namespace ValraLin.SqlOrm
         public static bool Build()
         {
             DsProcessor processor = new DsProcessor();
+            Log.Clear();
             Log.Information(DateTime.Now.ToString("dd MMM yyyy HH:mm:ss"));
             if (!processor.Read())
                 return false;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using ValraLin.FrameWork;
+using ValraLin.SqlOrm.Internal.Helpers;
 using ValraLin.SqlOrm.Internal.Models;
 
 namespace ValraLin.SqlOrm.Internal
@@ -38,6 +39,12 @@ namespace ValraLin.SqlOrm.Internal
 
             Connection = new SqlConnection(DsSettings.Creator.ConnectionString);
             Connection.Open();
+
+            using (var command = new SqlCommand { Connection = Connection })
+            {
+                FunctionHelper.DeleteSqlFunction(command);
+                FunctionHelper.CreateSqlFunction(command);
+            }
 
             Log.Information("# Reading Columns");
             ReadTableColumns();

@@ -44,7 +44,7 @@ namespace SqlServerStandIn
         {
             lock (m_db)
             {
-                return Dispatch(sql.Trim(), parameters);
+                return Dispatch(Regex.Replace(sql, @"^(\s*--[^\n]*)*", "").Trim(), parameters);
             }
         }
 

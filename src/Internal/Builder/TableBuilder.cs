@@ -261,11 +261,12 @@ namespace <#ModelsNameSpace#>
 <#INSERTVALUES#>
                             )<#QT#>
 ");
-            // When no column qualifies for SET, meaning every column is a key or an identity,
-            // fixed text is emitted in place of an UPDATE statement.
+            // When no column qualifies for SET, meaning every column is a key or an identity, an
+            // existing record has nothing to update, so Save returns 0 without a statement.
             if (updates.Length == 0)
             {
-                TextBuilder.AppendLine("                   : return 0; // No fields available to be updated");
+                TextBuilder.AppendLine("                    : null;");
+                TextBuilder.AppendLine("                if (!IsNew) return 0; // No fields available to be updated");
             }
             else
             {
