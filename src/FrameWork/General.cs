@@ -79,21 +79,7 @@ namespace ValraLin.FrameWork
             }
         }
 
-        public static float SafeFloat(this object value)
-        {
-            if (IsEmpty(value))
-                return 0;
-            if (value is string s)
-                return float.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
-            try
-            {
-                return Convert.ToSingle(value, CultureInfo.InvariantCulture);
-            }
-            catch (Exception)
-            {
-                return 0;
-            }
-        }
+        public static float SafeFloat(this object value) => (float)value.SafeDecimal();
 
         public static byte[] SafeByteArray(this object value) => value as byte[];
 
