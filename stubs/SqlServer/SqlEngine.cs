@@ -60,7 +60,12 @@ namespace SqlServerStandIn
             return DispatchRoutine(sql, parameters) ?? Run(Translate(sql), parameters);
         }
 
-        private static string ObjectName(Match m) => Regex.Replace(m.Groups["name"].Value, @"^(\[dbo\]|dbo)\.", "", RegexOptions.IgnoreCase).Trim('[', ']');
+        private static string ObjectName(Match m) => ObjectName(m.Groups["name"].Value);
+
+        /// <summary>
+        /// A name without its dbo schema and brackets: [dbo].[T] gives T.
+        /// </summary>
+        private static string ObjectName(string name) => Regex.Replace(name, @"^(\[dbo\]|dbo)\.", "", RegexOptions.IgnoreCase).Trim('[', ']');
 
         private int NextObjectId() => m_nextObjectId += 16;
 
@@ -71,14 +76,18 @@ namespace SqlServerStandIn
             var columns = new List<(string Name, string Type, bool NotNull, bool Identity)>();
             var key = new List<string>();
             string keyName = null, keyType = null;
+            void Key(Match m)
+            {
+                keyName = m.Groups["cn"].Success ? m.Groups["cn"].Value.Trim('[', ']') : null;
+                keyType = m.Groups["kind"].Success ? m.Groups["kind"].Value.ToUpperInvariant() : null;
+            }
             foreach (var item in Split(body, ','))
             {
                 var pk = Regex.Match(item, @"^(CONSTRAINT\s+(?<cn>\S+)\s+)?PRIMARY\s+KEY\s*(?<kind>CLUSTERED|NONCLUSTERED)?\s*\((?<cols>[^)]*)\)", Options);
                 if (pk.Success)
                 {
                     key.AddRange(Split(pk.Groups["cols"].Value, ',').Select(c => Regex.Replace(c, @"\s+(ASC|DESC)$", "", RegexOptions.IgnoreCase).Trim('[', ']')));
-                    keyName = pk.Groups["cn"].Success ? pk.Groups["cn"].Value.Trim('[', ']') : null;
-                    keyType = pk.Groups["kind"].Success ? pk.Groups["kind"].Value.ToUpperInvariant() : null;
+                    Key(pk);
                     continue;
                 }
                 var col = Regex.Match(item, @"^(?<name>\[[^\]]+\]|\w+)\s+(?<type>\w+(\s*\([^)]*\))?)(?<rest>.*)$", Options);
@@ -90,8 +99,7 @@ namespace SqlServerStandIn
                 if (inline.Success)
                 {
                     key.Add(columns.Last().Name);
-                    keyName = inline.Groups["cn"].Success ? inline.Groups["cn"].Value.Trim('[', ']') : null;
-                    keyType = inline.Groups["kind"].Success ? inline.Groups["kind"].Value.ToUpperInvariant() : null;
+                    Key(inline);
                 }
             }
 

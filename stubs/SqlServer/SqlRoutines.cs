@@ -250,7 +250,7 @@ namespace SqlServerStandIn
                 var m = Regex.Match(item, @"^(?<name>@\w+)\s+(AS\s+)?(?<type>[\w\[\].]+(\s*\([^)]*\))?)(\s*=\s*(?<def>N?'[^']*'|[^\s]+))?(?<rest>.*)$", Options);
                 if (!m.Success)
                     throw new SqlError(102, $"Incorrect syntax near '{item}'.");
-                var typeName = Regex.Replace(m.Groups["type"].Value, @"^(\[dbo\]|dbo)\.", "", RegexOptions.IgnoreCase).Trim('[', ']');
+                var typeName = ObjectName(m.Groups["type"].Value);
                 m_types.TryGetValue(typeName, out var table);
                 var t = table != null ? (Id: 243, Length: -1, Precision: 0, Scale: 0) : SqlType(typeName);
                 Insert("parameters", procedure.ObjectId, procedure.Parameters.Count + 1, m.Groups["name"].Value, t.Id, table?.UserTypeId ?? t.Id, t.Length, t.Precision, t.Scale,
@@ -273,7 +273,7 @@ namespace SqlServerStandIn
         {
             lock (m_db)
             {
-                name = Regex.Replace(name, @"^(\[dbo\]|dbo)\.", "", RegexOptions.IgnoreCase).Trim('[', ']');
+                name = ObjectName(name);
                 if (!m_procedures.TryGetValue(name, out var procedure))
                     throw new SqlError(2812, $"Could not find stored procedure '{name}'.");
                 var body = procedure.Body;
