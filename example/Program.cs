@@ -51,7 +51,7 @@ namespace Example
             // R1: records
             int created = 0, updated = 0;
             var ann = new T_Person { Name = "Ann", Visits = 3, Active = true, Code = Guid.NewGuid(), Born = new DateTime(1990, 5, 1), Balance = 12.50m, Rating = 4.5f, Photo = new byte[] { 1, 2, 3 } };
-            var bob = new T_Person { Name = "Bob", Visits = 7, Active = false, Code = Guid.NewGuid(), Born = new DateTime(1975, 8, 9), Balance = 8.25m, Rating = 3f, Photo = new byte[] { 4 } };
+            var bob = new T_Person { Name = "Bob", Visits = 7, Active = false, Code = Guid.NewGuid(), Born = new DateTime(1975, 8, 9), Balance = 8.25m, Rating = 3f };
             ann.Created += (sender, e) => created++;
             bob.Created += (sender, e) => created++;
             Console.WriteLine($"R1 Update() of two new records inserted {ann.Update() + bob.Update()} rows, Created fired {created} times");

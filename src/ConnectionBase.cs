@@ -63,7 +63,7 @@ namespace ValraLin.SqlOrm
 
         public SqlParameter AddParameter(string parametername, object value, ParameterDirection direction = ParameterDirection.Input)
         {
-            return Cmd.Parameters.Add(new SqlParameter(parametername, value)
+            return Cmd.Parameters.Add(new SqlParameter(parametername, value ?? DBNull.Value)
             {
                 Direction = direction
             });

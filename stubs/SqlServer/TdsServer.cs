@@ -175,6 +175,10 @@ namespace SqlServerStandIn
             reply.Done(0xFD, 0, 0, 0);
         }
 
+        /// <summary>
+        /// A parameter sent with status 0x02 ("use the default", SqlClient's null value) is left
+        /// out: sp_executesql refuses it with 8178, a procedure takes its default or refuses with 201.
+        /// </summary>
         private static void Rpc(byte[] payload, Reply reply, SqlEngine engine, int id)
         {
             var rd = new TdsReader(payload, BitConverter.ToInt32(payload, 0));
@@ -191,19 +195,26 @@ namespace SqlServerStandIn
             }
             rd.UShort();
             var values = new List<KeyValuePair<string, object>>();
+            var defaults = new List<string>();
             while (!rd.End)
             {
                 var name = rd.String(rd.Byte());
-                rd.Byte();
+                bool useDefault = (rd.Byte() & 0x02) != 0;
                 var type = TypeInfo.Read(rd);
-                values.Add(new KeyValuePair<string, object>(name, type.ReadValue(rd)));
+                var value = type.ReadValue(rd);
+                if (useDefault)
+                    defaults.Add(name);
+                else
+                    values.Add(new KeyValuePair<string, object>(name, value));
             }
 
             if (procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
             {
                 var sql = (string)values[0].Value;
                 Log(id, "RPC sp_executesql " + sql);
-                Run(reply, 0xFE, () => engine.Execute(sql, Parameters(values.Skip(2))));
+                Run(reply, 0xFE, () => defaults.Count > 0
+                    ? throw new SqlError(8178, $"The parameterized query '({values[1].Value}){sql}' expects the parameter '{defaults[0]}', which was not supplied.")
+                    : engine.Execute(sql, Parameters(values.Skip(2))));
             }
             else
             {

@@ -45,7 +45,8 @@ namespace ValraLin.SqlOrm.Tests
             var fresh = new T_Person { Name = "Ann", Visits = 3, Active = true, Code = Guid.NewGuid(), Born = new DateTime(1990, 5, 1, 8, 30, 0), Balance = 12.5m, Rating = 4.5f, Photo = new byte[] { 1, 2, 3 } };
             fresh.Created += (sender, e) => created++;
             var id = Insert(fresh).Id;
-            var bob = Insert("Bob", 7, false, new DateTime(1975, 1, 1), 1m);
+            var bob = Insert(new T_Person { Name = "Bob", Visits = 7, Code = Guid.NewGuid(), Born = new DateTime(1975, 1, 1), Balance = 1m });
+            Assert.Null(T_Person.Get(bob.Id).Photo);
 
             var ann = T_Person.Get(id);
             Assert.Equal(("Ann", 3L, true, fresh.Code, new DateTime(1990, 5, 1, 8, 30, 0), 12.5m, 4.5f, false),
@@ -167,6 +168,7 @@ namespace ValraLin.SqlOrm.Tests
             Insert("Bea", 3, true, new DateTime(1992, 1, 1), 3m);
 
             Assert.Equal("14", P_PersonScore.Execute("B%", 7));
+            Assert.Equal("0", P_PersonScore.Execute(null, 7));
         }
 
         [Fact]
