@@ -70,6 +70,10 @@ namespace ValraLin.SqlOrm.Tests
             DsSettings.Creator.ListSuffix = "Set";
             DsSettings.Creator.ModelsNamespacePart = "Data";
             DsSettings.Creator.UseResharperSuppression = false;
+            DsSettings.Creator.IgnoreItems.Add("t_persongroup");
+            var earlier = Path.Combine(m_folder, "Data.gen", "Tables", "T_PersonGroup.g.cs");
+            Directory.CreateDirectory(Path.GetDirectoryName(earlier));
+            File.WriteAllText(earlier, "// earlier");
 
             DsCreator.Build();
 
@@ -78,6 +82,7 @@ namespace ValraLin.SqlOrm.Tests
             Assert.DoesNotContain("ReSharper", person);
             Assert.True(File.Exists(Path.Combine(m_folder, "Data.gen", "Views", "V_PersonSet.g.cs")));
             Assert.True(File.Exists(Path.Combine(m_folder, "Data.gen", "Objects", "T_Person.g.cs")));
+            Assert.Empty(Files(m_folder).Where(f => f.Contains("T_PersonGroup")));
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace ValraLin.SqlOrm.Internal.Builder
 
         protected void Build(ItemType itemType)
         {
-            Items = Processor.TablesAndViews.Where(x => x.Type == itemType).ToList();
+            Items = Processor.TablesAndViews.Where(x => x.Type == itemType && !DsSettings.Creator.IgnoreItems.Any(name => FrameWork.General.EqualCi(name, x.Name))).ToList();
             Clean();
             foreach (var item in Items)
             {
