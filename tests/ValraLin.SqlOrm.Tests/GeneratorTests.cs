@@ -82,7 +82,7 @@ namespace ValraLin.SqlOrm.Tests
             Assert.DoesNotContain("ReSharper", person);
             Assert.True(File.Exists(Path.Combine(m_folder, "Data.gen", "Views", "V_PersonSet.g.cs")));
             Assert.True(File.Exists(Path.Combine(m_folder, "Data.gen", "Objects", "T_Person.g.cs")));
-            Assert.Empty(Files(m_folder).Where(f => f.Contains("T_PersonGroup")));
+            Assert.DoesNotContain(Files(m_folder), f => f.Contains("T_PersonGroup"));
         }
 
         [Fact]
