@@ -61,6 +61,18 @@ namespace ValraLin.SqlOrm
             return Cmd.Parameters.Add(p);
         }
 
+        public SqlParameter AddParameter(string parametername, byte[] value, ParameterDirection direction = ParameterDirection.Input)
+        {
+            SqlParameter p = new SqlParameter
+            {
+                ParameterName = parametername,
+                SqlDbType = SqlDbType.VarBinary,
+                Value = (object)value ?? DBNull.Value,
+                Direction = direction
+            };
+            return Cmd.Parameters.Add(p);
+        }
+
         public SqlParameter AddParameter(string parametername, object value, ParameterDirection direction = ParameterDirection.Input)
         {
             return Cmd.Parameters.Add(new SqlParameter(parametername, value ?? DBNull.Value)

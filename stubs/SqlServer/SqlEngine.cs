@@ -40,11 +40,18 @@ namespace SqlServerStandIn
             CreateRoutineCatalog();
         }
 
-        public List<SqlResult> Execute(string sql, Dictionary<string, object> parameters)
+        /// <summary>
+        /// Declarations, sp_executesql's list such as "@Id int,@Photo nvarchar(4000)", are checked
+        /// against the columns that the parameters go into.
+        /// </summary>
+        public List<SqlResult> Execute(string sql, Dictionary<string, object> parameters, string declarations = null)
         {
             lock (m_db)
             {
-                return Dispatch(Regex.Replace(sql, @"^(\s*--[^\n]*)*", "").Trim(), parameters);
+                sql = Regex.Replace(sql, @"^(\s*--[^\n]*)*", "").Trim();
+                if (declarations != null)
+                    CheckBinaryTargets(sql, declarations);
+                return Dispatch(sql, parameters);
             }
         }
 
@@ -172,6 +179,41 @@ namespace SqlServerStandIn
             for (int i = 0; i < values.Length; i++)
                 parameters["@p" + i] = values[i];
             Run($"INSERT INTO sys.{table} VALUES ({string.Join(", ", parameters.Keys)})", parameters);
+        }
+
+        /// <summary>
+        /// SQL Server converts no character type to a binary one implicitly, not even a NULL: an
+        /// INSERT (columns paired with values by position) or UPDATE ... SET that puts a parameter
+        /// declared char, varchar, nchar or nvarchar into a binary, varbinary or image column is
+        /// refused with 257.
+        /// </summary>
+        private void CheckBinaryTargets(string sql, string declarations)
+        {
+            var declared = Split(declarations, ',').Select(d => Regex.Match(d, @"^(@\w+)\s+(\w+)")).Where(d => d.Success)
+                .ToDictionary(d => d.Groups[1].Value, d => d.Groups[2].Value.ToLowerInvariant(), StringComparer.OrdinalIgnoreCase);
+            var pairs = new List<(string Column, string Value)>();
+            Match m;
+            if ((m = Regex.Match(sql, @"^INSERT\s+INTO\s*(?<name>\S+?)\s*\((?<cols>[^)]*)\)\s*VALUES\s*\((?<vals>.*)\)\s*;?$", Options)).Success)
+                pairs.AddRange(Split(m.Groups["cols"].Value, ',').Zip(Split(m.Groups["vals"].Value, ','), (c, v) => (c, v)));
+            else if ((m = Regex.Match(sql, @"^UPDATE\s+(?<name>\S+)\s+SET\s+(?<set>.*)$", Options)).Success)
+            {
+                var set = m.Groups["set"].Value;
+                pairs.AddRange(Split(set.Substring(0, FindTopLevel(set, 0, "WHERE")), ',')
+                    .Select(item => item.Split(new[] { '=' }, 2)).Where(p => p.Length == 2).Select(p => (p[0], p[1])));
+            }
+            else
+                return;
+
+            var columns = Run(@"SELECT c.name, c.system_type_id, c.max_length FROM sys.columns c JOIN sys.tables t ON t.object_id = c.object_id
+                WHERE t.name = @name COLLATE NOCASE AND c.system_type_id IN (34, 165, 173)", new Dictionary<string, object> { ["@name"] = ObjectName(m) })[0].Rows;
+            foreach (var (column, value) in pairs)
+            {
+                var target = columns.FirstOrDefault(c => ((string)c[0]).Equals(column.Trim().Trim('[', ']'), StringComparison.OrdinalIgnoreCase));
+                if (target == null || !declared.TryGetValue(value.Trim(), out var type) || !new[] { "char", "varchar", "nchar", "nvarchar" }.Contains(type))
+                    continue;
+                var name = Convert.ToInt32(target[1]) == 34 ? "image" : Convert.ToInt32(target[1]) == 173 ? "binary" : "varbinary";
+                throw new SqlError(257, $"Implicit conversion from data type {type} to {name}{(Convert.ToInt32(target[2]) == -1 ? "(max)" : "")} is not allowed. Use the CONVERT function to run this query.");
+            }
         }
 
         private static string SqliteType(string declared) => Regex.Replace(declared, @"\(\s*max\s*\)", "(-1)", RegexOptions.IgnoreCase);

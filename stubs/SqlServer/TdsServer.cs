@@ -214,7 +214,7 @@ namespace SqlServerStandIn
                 Log(id, "RPC sp_executesql " + sql);
                 Run(reply, 0xFE, () => defaults.Count > 0
                     ? throw new SqlError(8178, $"The parameterized query '({values[1].Value}){sql}' expects the parameter '{defaults[0]}', which was not supplied.")
-                    : engine.Execute(sql, Parameters(values.Skip(2))));
+                    : engine.Execute(sql, Parameters(values.Skip(2)), values.Count > 1 ? (string)values[1].Value : null));
             }
             else
             {
