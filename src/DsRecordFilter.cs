@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Text;
 using ValraLin.FrameWork;
 using ValraLin.FrameWork.Extensions;
@@ -136,6 +137,8 @@ namespace ValraLin.SqlOrm
                 string comma = "";
                 foreach (object o in values)
                 {
+                    if (!allowZero && (string.IsNullOrEmpty(o.SafeString()) || o.SafeInt() == 0 && (o is bool || decimal.TryParse(o.SafeString(), NumberStyles.Float, CultureInfo.InvariantCulture, out _))))
+                        continue;
                     comma = comma.CommaAdd(Parameters.Add(fieldname, o ?? string.Empty));
                 }
                 WhereIn(fieldname, comma, comparer, add, allowZero);
@@ -153,7 +156,7 @@ namespace ValraLin.SqlOrm
 
         private void WhereIn(string fieldname, string parameterNames, RecordCompare comparer, WhereField add, bool allowZeroOrEmpty)
         {
-            if (!allowZeroOrEmpty && (string.IsNullOrEmpty(parameterNames) || parameterNames.SafeInt() == 0))
+            if (!allowZeroOrEmpty && string.IsNullOrEmpty(parameterNames))
                 return;
             StartWhere(add);
             string op = comparer == RecordCompare.NotIn ? "NOT IN" : "IN";
@@ -170,7 +173,7 @@ namespace ValraLin.SqlOrm
             {
                 if (string.IsNullOrEmpty(value.SafeString()))
                     return;
-                if (value.SafeInt() == 0)
+                if (value.SafeInt() == 0 && (value is bool || decimal.TryParse(value.SafeString(), NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
                     return;
             }
 
@@ -245,7 +248,7 @@ namespace ValraLin.SqlOrm
             {
                 return false;
             }
-            if (value1 != 0 && value2 != 0 && value1 > value2)
+            if ((value1 != 0 && value2 != 0 || allowZeroOrEmpty) && value1 > value2)
             {
                 int d = value1;
                 value1 = value2;

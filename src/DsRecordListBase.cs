@@ -113,7 +113,7 @@ namespace ValraLin.SqlOrm
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("FULL QUERY:");
             DsRecordFilter filter = m_filter ?? new DsRecordFilter();
-            sb.AppendLine(filter.CommandText(Select));
+            sb.AppendLine(Select);
             if (filter.HasParameters)
             {
                 sb.AppendLine(filter.ParameterFullString);
