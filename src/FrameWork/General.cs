@@ -79,7 +79,9 @@ namespace ValraLin.FrameWork
             }
         }
 
-        public static float SafeFloat(this object value) => (float)value.SafeDecimal();
+        public static long SafeLong(this object value) => (long)value.SafeDecimal();
+
+        public static double SafeDouble(this object value) => value is double d ? d : (double)value.SafeDecimal();
 
         public static byte[] SafeByteArray(this object value) => value as byte[];
 

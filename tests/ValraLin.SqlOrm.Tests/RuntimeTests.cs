@@ -42,14 +42,14 @@ namespace ValraLin.SqlOrm.Tests
         public void R1RecordsInsertReadUpdateAndDelete()
         {
             int created = 0, updated = 0;
-            var fresh = new T_Person { Name = "Ann", Visits = 3, Active = true, Code = Guid.NewGuid(), Born = new DateTime(1990, 5, 1, 8, 30, 0), Balance = 12.5m, Rating = 4.5f, Photo = new byte[] { 1, 2, 3 } };
+            var fresh = new T_Person { Name = "Ann", Visits = 5000000000, Active = true, Code = Guid.NewGuid(), Born = new DateTime(1990, 5, 1, 8, 30, 0), Balance = 12.5m, Rating = 4.1, Photo = new byte[] { 1, 2, 3 } };
             fresh.Created += (sender, e) => created++;
             var id = Insert(fresh).Id;
             var bob = Insert(new T_Person { Name = "Bob", Visits = 7, Code = Guid.NewGuid(), Born = new DateTime(1975, 1, 1), Balance = 1m });
             Assert.Null(T_Person.Get(bob.Id).Photo);
 
             var ann = T_Person.Get(id);
-            Assert.Equal(("Ann", 3L, true, fresh.Code, new DateTime(1990, 5, 1, 8, 30, 0), 12.5m, 4.5f, false),
+            Assert.Equal(("Ann", 5000000000L, true, fresh.Code, new DateTime(1990, 5, 1, 8, 30, 0), 12.5m, 4.1, false),
                 (ann.Name, ann.Visits, ann.Active, ann.Code, ann.Born, ann.Balance, ann.Rating, ann.IsNew));
             Assert.Equal(new byte[] { 1, 2, 3 }, ann.Photo);
             Assert.Equal((1, false), (created, fresh.IsNew));

@@ -24,7 +24,7 @@ namespace Example.Models.Objects
         public Guid Code { get; set; }
         public DateTime Born { get; set; }
         public decimal Balance { get; set; }
-        public float Rating { get; set; }
+        public double Rating { get; set; }
         public Byte[] Photo { get; set; }
 
     }

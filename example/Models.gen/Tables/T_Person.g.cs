@@ -151,12 +151,12 @@ namespace Example.Models.Tables
             BeforeRecordRead();
             Id = General.SafeInt(rd[Index.Id]);
             Name = General.SafeString(rd[Index.Name]);
-            Visits = General.SafeInt(rd[Index.Visits]);
+            Visits = General.SafeLong(rd[Index.Visits]);
             Active = General.SafeBoolean(rd[Index.Active]);
             Code = General.SafeGuid(rd[Index.Code]);
             Born = General.SafeDateTime(rd[Index.Born]);
             Balance = General.SafeDecimal(rd[Index.Balance]);
-            Rating = General.SafeFloat(rd[Index.Rating]);
+            Rating = General.SafeDouble(rd[Index.Rating]);
             Photo = General.SafeByteArray(rd[Index.Photo]);
 
             IsNew = false;
@@ -174,7 +174,7 @@ namespace Example.Models.Tables
         public Guid Code { get; set; }  // uniqueidentifier(16) (column:5)
         public DateTime Born { get; set; }  // datetime(8) [23,3] (column:6)
         public decimal Balance { get; set; }  // decimal(9) [18,2] (column:7)
-        public float Rating { get; set; }  // float(8) [53,0] (column:8)
+        public double Rating { get; set; }  // float(8) [53,0] (column:8)
         public Byte[] Photo { get; set; }  // varbinary(MAX) (column:9)
 
         #endregion

@@ -19,8 +19,10 @@ namespace ValraLin.SqlOrm.Internal.Helpers
                 case "int":
                 case "tinyint":
                 case "smallint":
-                case "bigint":
                     return "SafeInt";
+
+                case "bigint":
+                    return "SafeLong";
 
                 case "bit":
                     return "SafeBoolean";
@@ -45,7 +47,7 @@ namespace ValraLin.SqlOrm.Internal.Helpers
                     return "SafeDecimal";
 
                 case "float":
-                    return "SafeFloat";
+                    return "SafeDouble";
 
                 case "decimal":
                     return "SafeDecimal";
@@ -112,7 +114,7 @@ namespace ValraLin.SqlOrm.Internal.Helpers
                     return "decimal";
 
                 case "float":
-                    return "float";
+                    return "double";
 
                 case "structured":
                     rem = "  // " + col.UserType;
@@ -158,6 +160,7 @@ namespace ValraLin.SqlOrm.Internal.Helpers
                 case 36:
                     return "Guid";
 
+                case 40:
                 case 42:
                 case 61:
                     return "DateTime";
@@ -172,7 +175,7 @@ namespace ValraLin.SqlOrm.Internal.Helpers
                     return "Byte[]";
 
                 case 62:
-                    return "float";
+                    return "double";
 
                 case 243:
                     return col.UserType;
