@@ -1,5 +1,5 @@
--- The example database: a person table, a link table with a two-column key, a view, a table
--- type and two procedures. Each GO ends one batch.
+-- The example database: a person table, a link table with a two-column key and a reverse index,
+-- a view, a table type and two procedures. Each GO ends one batch.
 DROP PROCEDURE IF EXISTS [dbo].[P_PersonScore]
 GO
 DROP PROCEDURE IF EXISTS [dbo].[P_PersonTotal]
@@ -32,6 +32,8 @@ CREATE TABLE [dbo].[T_PersonGroup]
     [GroupId] int NOT NULL,
     CONSTRAINT [PK_T_PersonGroup] PRIMARY KEY CLUSTERED ([PersonId], [GroupId])
 )
+GO
+CREATE UNIQUE NONCLUSTERED INDEX [IX_T_PersonGroup_GroupId] ON [dbo].[T_PersonGroup] ([GroupId], [PersonId])
 GO
 CREATE VIEW [dbo].[V_Person] AS
     SELECT [Id], [Name], [Born], [Balance] FROM [dbo].[T_Person] WHERE [Active] = 1

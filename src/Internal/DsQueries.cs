@@ -7,8 +7,8 @@ namespace ValraLin.SqlOrm.Internal
     internal class DsQueries
     {
         /// <summary>
-        /// A column in several indexes yields one row per index, so the same column can appear more
-        /// than once for a table.
+        /// A column in several indexes yields one row, with its primary key if it is in one, else
+        /// with the index that has the lowest index_id.
         /// </summary>
         public static string TableAndViewQuery => @"
             SELECT 
@@ -30,6 +30,10 @@ namespace ValraLin.SqlOrm.Internal
 
             LEFT OUTER JOIN sys.index_columns IC
                 ON COL.object_id = IC.object_id AND COL.column_id = IC.column_id
+                AND IC.index_id = (SELECT TOP 1 X.index_id FROM sys.index_columns X
+                    JOIN sys.indexes XI ON XI.object_id = X.object_id AND XI.index_id = X.index_id
+                    WHERE X.object_id = COL.object_id AND X.column_id = COL.column_id
+                    ORDER BY XI.is_primary_key DESC, X.index_id)
             LEFT OUTER JOIN sys.indexes IDX
                 ON COL.object_id = IDX.object_id AND IC.index_id = IDX.index_id
 

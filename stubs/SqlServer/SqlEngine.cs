@@ -62,6 +62,8 @@ namespace SqlServerStandIn
                 return CreateTable(ObjectName(m), m.Groups["body"].Value);
             if ((m = Regex.Match(sql, @"^CREATE\s+VIEW\s+(?<name>\S+)\s+AS\s+(?<body>.*?);?$", Options)).Success)
                 return CreateView(ObjectName(m), m.Groups["body"].Value);
+            if ((m = Regex.Match(sql, @"^CREATE\s+(?<unique>UNIQUE\s+)?(?<kind>CLUSTERED\s+|NONCLUSTERED\s+)?INDEX\s+(?<index>\S+)\s+ON\s+(?<name>\S+)\s*\((?<cols>[^)]*)\)\s*;?$", Options)).Success)
+                return CreateIndex(ObjectName(m), m.Groups["index"].Value.Trim('[', ']'), m.Groups["unique"].Success, m.Groups["kind"].Value.Trim().ToUpperInvariant(), m.Groups["cols"].Value);
             if ((m = Regex.Match(sql, @"^DROP\s+(?<kind>TABLE|VIEW)\s+(?<exists>IF\s+EXISTS\s+)?(?<name>\S+?);?$", Options)).Success)
                 return Drop(m.Groups["kind"].Value.ToLowerInvariant() + "s", ObjectName(m), m.Groups["exists"].Success);
             return DispatchRoutine(sql, parameters) ?? Run(Translate(sql), parameters);
@@ -125,10 +127,29 @@ namespace SqlServerStandIn
                 InsertColumn(id, i + 1, columns[i].Name, columns[i].Type, !columns[i].NotNull, columns[i].Identity);
             if (key.Count > 0)
             {
-                Insert("indexes", id, 1, keyName ?? $"PK__{name}", keyType ?? "CLUSTERED", 1);
+                // A nonclustered key leaves the table a heap (index_id 0), so the key takes index_id 2.
+                int keyIndex = keyType == "NONCLUSTERED" ? 2 : 1;
+                Insert("indexes", id, keyIndex, keyName ?? $"PK__{name}", keyType ?? "CLUSTERED", 1);
                 for (int i = 0; i < key.Count; i++)
-                    Insert("index_columns", id, 1, i + 1, columns.FindIndex(c => c.Name.Equals(key[i], StringComparison.OrdinalIgnoreCase)) + 1);
+                    Insert("index_columns", id, keyIndex, i + 1, columns.FindIndex(c => c.Name.Equals(key[i], StringComparison.OrdinalIgnoreCase)) + 1);
             }
+            return new List<SqlResult>();
+        }
+
+        /// <summary>
+        /// An index is recorded in sys.indexes and sys.index_columns beside the table's key: a
+        /// clustered one takes index_id 1, any other the next free id from 2.
+        /// </summary>
+        private List<SqlResult> CreateIndex(string table, string index, bool unique, string kind, string columns)
+        {
+            var names = Split(columns, ',').Select(c => Regex.Replace(c, @"\s+(ASC|DESC)$", "", RegexOptions.IgnoreCase).Trim('[', ']')).ToList();
+            Run($"CREATE {(unique ? "UNIQUE " : "")}INDEX [{index}] ON [{table}] ({string.Join(", ", names.Select(n => $"[{n}]"))})", null);
+            var id = Run("SELECT object_id FROM sys.tables WHERE name = @name COLLATE NOCASE", new Dictionary<string, object> { ["@name"] = table })[0].Rows[0][0];
+            var indexId = kind == "CLUSTERED" ? 1L : (long)Run("SELECT IFNULL(MAX(index_id), 1) + 1 FROM sys.indexes WHERE object_id = @id", new Dictionary<string, object> { ["@id"] = id })[0].Rows[0][0];
+            Insert("indexes", id, indexId, index, kind == "CLUSTERED" ? kind : "NONCLUSTERED", 0);
+            for (int i = 0; i < names.Count; i++)
+                Run("INSERT INTO sys.index_columns SELECT object_id, @index, @i, column_id FROM sys.columns WHERE object_id = @id AND name = @name COLLATE NOCASE",
+                    new Dictionary<string, object> { ["@id"] = id, ["@index"] = indexId, ["@i"] = i + 1, ["@name"] = names[i] });
             return new List<SqlResult>();
         }
 
@@ -325,7 +346,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// T-SQL to SQLite for the forms the library sends: TOP n becomes LIMIT n, DELETE gets its
+        /// T-SQL to SQLite for the forms the library sends: TOP n becomes LIMIT n (in a subquery too), DELETE gets its
         /// FROM, [Alias] = expr select items become expr AS [Alias], ISNULL becomes IFNULL, and the
         /// dbo schema and N'' prefixes are dropped.
         /// </summary>
@@ -338,6 +359,13 @@ namespace SqlServerStandIn
             var top = Regex.Match(sql, @"^\s*SELECT\s+TOP\s*\(?\s*(\d+)\s*\)?", RegexOptions.IgnoreCase);
             if (top.Success)
                 sql = "SELECT" + sql.Substring(top.Length).TrimEnd().TrimEnd(';') + " LIMIT " + top.Groups[1].Value;
+            for (Match sub; (sub = Regex.Match(sql, @"\(\s*SELECT\s+TOP\s*\(?\s*(\d+)\s*\)?", RegexOptions.IgnoreCase)).Success;)
+            {
+                int close = sub.Index + 1;
+                while (Depth(sql, sub.Index, close + 1) > 0)
+                    close = Skip(sql, close) + 1;
+                sql = sql.Substring(0, sub.Index) + "(SELECT " + sql.Substring(sub.Index + sub.Length, close - sub.Index - sub.Length) + " LIMIT " + sub.Groups[1].Value + sql.Substring(close);
+            }
 
             var select = Regex.Match(sql, @"^\s*SELECT\s+(DISTINCT\s+)?", RegexOptions.IgnoreCase);
             if (!select.Success)
