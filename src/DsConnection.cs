@@ -36,9 +36,9 @@ namespace ValraLin.SqlOrm
         {
             get
             {
-                // Port is always appended after a comma, even when Server is empty, giving "Data
-                // Source=,1433".
-                var s = $"Data Source={Server},{Port}";
+                // Port is appended after a comma unless it is 0, even when Server is empty, giving
+                // "Data Source=,1433".
+                var s = Port == 0 ? $"Data Source={Server}" : $"Data Source={Server},{Port}";
 
                 s = s.Add("Initial Catalog", Database);
                 s = s.Add("Integrated Security", IntegratedSecurity);
@@ -67,7 +67,8 @@ namespace ValraLin.SqlOrm
                     UserName = sc.UserID
                 };
                 // Splits at the first comma only: "db01,1433" gives Server "db01" and Port from
-                // "1433"; without a comma Port keeps its default of 1433.
+                // "1433"; without a comma Port keeps its default of 1433, except for a named
+                // instance such as "db01\SQLEXPRESS", whose port is looked up, so Port becomes 0.
                 if (sc.DataSource.Contains(","))
                 {
                     var i = sc.DataSource.IndexOf(",", StringComparison.Ordinal);
@@ -77,6 +78,8 @@ namespace ValraLin.SqlOrm
                 else
                 {
                     con.Server = sc.DataSource;
+                    if (con.Server.Contains("\\"))
+                        con.Port = 0;
                 }
                 return con;
             }

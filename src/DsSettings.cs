@@ -59,6 +59,7 @@ namespace ValraLin.SqlOrm
             {
                 Creator = new DsCreatorSettings
                 {
+                    DestinationPath = projectPath,
                     ConnectionString = "Data Source=127.0.0.1;Initial Catalog=MyDatabase;Integrated Security=True;Persist Security Info=False"
                 };
                 Debug.WriteLine(ex);

@@ -35,28 +35,32 @@ namespace ValraLin.SqlOrm.Internal
         {
             // Fails before opening a connection when no connection string is configured.
             if (string.IsNullOrWhiteSpace(DsSettings.Creator.ConnectionString))
-                throw new ArgumentNullException("Connectionstring is empty", nameof(DsSettings.Creator.ConnectionString));
+                throw new ArgumentNullException(nameof(DsSettings.Creator.ConnectionString), "Connectionstring is empty");
 
             Connection = new SqlConnection(DsSettings.Creator.ConnectionString);
-            Connection.Open();
-
-            using (var command = new SqlCommand { Connection = Connection })
+            try
             {
-                FunctionHelper.DeleteSqlFunction(command);
-                FunctionHelper.CreateSqlFunction(command);
+                Connection.Open();
+
+                using (var command = new SqlCommand { Connection = Connection })
+                {
+                    FunctionHelper.DeleteSqlFunction(command);
+                    FunctionHelper.CreateSqlFunction(command);
+                }
+
+                Log.Information("# Reading Columns");
+                ReadTableColumns();
+                ReadProcedureColumns();
+
+                Log.Information("# Reading Tables and Views");
+                ReadTablesAndViews();
             }
-
-            Log.Information("# Reading Columns");
-            ReadTableColumns();
-            ReadProcedureColumns();
-
-            Log.Information("# Reading Tables and Views");
-            ReadTablesAndViews();
-
-            // The connection is closed and cleared on success only; an exception while reading
-            // leaves it open.
-            Connection.Close();
-            Connection = null;
+            finally
+            {
+                // The connection is closed and cleared whether reading succeeds or throws.
+                Connection.Close();
+                Connection = null;
+            }
 
             return true;
         }

@@ -24,6 +24,7 @@ namespace ValraLin.SqlOrm.Tests
 
             Assert.Equal(("db01", 1433, true), (con.Server, con.Port, con.IntegratedSecurity));
             Assert.StartsWith("Data Source=db01,1433;Initial Catalog=Shop;Integrated Security=True;Persist Security Info=False;", con.ToString());
+            Assert.StartsWith(@"Data Source=db01\SQLEXPRESS;Initial Catalog=Shop;", DsConnection.FromConnectionString(@"Data Source=db01\SQLEXPRESS;Initial Catalog=Shop").ToString());
         }
     }
 }
