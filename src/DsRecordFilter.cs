@@ -137,7 +137,7 @@ namespace ValraLin.SqlOrm
                 string comma = "";
                 foreach (object o in values)
                 {
-                    if (!allowZero && (string.IsNullOrEmpty(o.SafeString()) || o.SafeInt() == 0 && (o is bool || decimal.TryParse(o.SafeString(), NumberStyles.Float, CultureInfo.InvariantCulture, out _))))
+                    if (!allowZero && (string.IsNullOrEmpty(o.SafeString()) || IsZero(o)))
                         continue;
                     comma = comma.CommaAdd(Parameters.Add(fieldname, o ?? string.Empty));
                 }
@@ -153,6 +153,11 @@ namespace ValraLin.SqlOrm
                 WhereGroupEnd();
             }
         }
+
+        /// <summary>
+        /// A number, a number written as text, or a flag that is zero; other text and dates are not.
+        /// </summary>
+        private static bool IsZero(object value) => value.SafeInt() == 0 && (value is bool || decimal.TryParse(value.SafeString(), NumberStyles.Float, CultureInfo.InvariantCulture, out _));
 
         private void WhereIn(string fieldname, string parameterNames, RecordCompare comparer, WhereField add, bool allowZeroOrEmpty)
         {
@@ -173,7 +178,7 @@ namespace ValraLin.SqlOrm
             {
                 if (string.IsNullOrEmpty(value.SafeString()))
                     return;
-                if (value.SafeInt() == 0 && (value is bool || decimal.TryParse(value.SafeString(), NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
+                if (IsZero(value))
                     return;
             }
 
