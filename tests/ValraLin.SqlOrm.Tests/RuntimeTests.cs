@@ -25,7 +25,7 @@ namespace ValraLin.SqlOrm.Tests
         public void Dispose() => DsSettings.Creator = null;
 
         private static T_Person Insert(string name, int visits, bool active, DateTime born, decimal balance) =>
-            Insert(new T_Person { Name = name, Visits = visits, Active = active, Code = Guid.NewGuid(), Born = born, Balance = balance, Rating = 2.5f, Photo = new byte[] { 7, 8 } });
+            Insert(new T_Person { Name = name, Visits = visits, Active = active, Code = Guid.NewGuid(), Born = born, Balance = balance, Rating = 2.5, Photo = new byte[] { 7, 8 } });
 
         /// <summary>
         /// Saves a new record and reads it back by name, the database having given its Id.
@@ -39,7 +39,7 @@ namespace ValraLin.SqlOrm.Tests
         }
 
         [Fact]
-        public void R1RecordsInsertReadUpdateAndDelete()
+        public void RecordsInsertReadUpdateAndDelete()
         {
             int created = 0, updated = 0;
             var fresh = new T_Person { Name = "Ann", Visits = 5000000000, Active = true, Code = Guid.NewGuid(), Born = new DateTime(1990, 5, 1, 8, 30, 0), Balance = 12.5m, Rating = 4.1, Photo = new byte[] { 1, 2, 3 } };
@@ -72,7 +72,7 @@ namespace ValraLin.SqlOrm.Tests
         }
 
         [Fact]
-        public void R1KeyOnlyRecordInsertsOnceAndThenHasNothingToUpdate()
+        public void KeyOnlyRecordInsertsOnceAndThenHasNothingToUpdate()
         {
             var link = new T_PersonGroup { PersonId = 4, GroupId = 2 };
 
@@ -85,7 +85,7 @@ namespace ValraLin.SqlOrm.Tests
         }
 
         [Fact]
-        public void R1WithoutConnectionStringNamesTheSettingsFile()
+        public void WithoutConnectionStringNamesTheSettingsFile()
         {
             DsSettings.Creator = new DsCreatorSettings { DestinationPath = "project" };
 
@@ -95,7 +95,7 @@ namespace ValraLin.SqlOrm.Tests
         }
 
         [Fact]
-        public void R2ListsHonourMaxRecordsAndOrderAndSaveEveryItem()
+        public void ListsHonourMaxRecordsAndOrderAndSaveEveryItem()
         {
             Insert("Ann", 1, true, new DateTime(1990, 1, 1), 1m);
             Insert("Cid", 2, true, new DateTime(1991, 1, 1), 2m);
@@ -113,7 +113,7 @@ namespace ValraLin.SqlOrm.Tests
         }
 
         [Fact]
-        public void R3FiltersSelectTheMatchingRows()
+        public void FiltersSelectTheMatchingRows()
         {
             Insert("Ann", 14, true, new DateTime(1990, 5, 1), 12.5m);
             Insert("Bob", 17, false, new DateTime(1975, 1, 1), 200m);
@@ -136,7 +136,7 @@ namespace ValraLin.SqlOrm.Tests
         }
 
         [Fact]
-        public void R3EmptyLikeReturnsTheUnfilteredRows()
+        public void EmptyLikeReturnsTheUnfilteredRows()
         {
             Insert("Ann", 1, true, new DateTime(1990, 1, 1), 1m);
             Insert("Bob", 2, true, new DateTime(1991, 1, 1), 2m);
@@ -147,7 +147,7 @@ namespace ValraLin.SqlOrm.Tests
         }
 
         [Fact]
-        public void R4ViewsReadRowsThroughTheView()
+        public void ViewsReadRowsThroughTheView()
         {
             var ann = Insert("Ann", 1, true, new DateTime(1990, 5, 1), 12.5m);
             Insert("Bob", 2, false, new DateTime(1991, 1, 1), 2m);
@@ -161,7 +161,7 @@ namespace ValraLin.SqlOrm.Tests
         }
 
         [Fact]
-        public void R5ProcedureReturnsTheValueItComputes()
+        public void ProcedureReturnsTheValueItComputes()
         {
             Insert("Ann", 1, true, new DateTime(1990, 1, 1), 1m);
             Insert("Bob", 2, true, new DateTime(1991, 1, 1), 2m);
@@ -172,7 +172,7 @@ namespace ValraLin.SqlOrm.Tests
         }
 
         [Fact]
-        public void R6TableValuedParameterReachesTheProcedureAsRows()
+        public void TableValuedParameterReachesTheProcedureAsRows()
         {
             var persons = new List<Person>
             {
