@@ -259,11 +259,11 @@ namespace ValraLin.SqlOrm
                 value1 = value2;
                 value2 = d;
             }
-            if (value1 == 0 && !(value1 == 0 && allowZeroOrEmpty))
+            if (value1 == 0 && !allowZeroOrEmpty)
             {
                 return false;
             }
-            if (value2 != 0 || value2 == 0 && allowZeroOrEmpty)
+            if (value2 != 0 || allowZeroOrEmpty)
             {
                 WhereGroupStart(add);
                 Where(field, value1, RecordCompare.BiggerEqual);

@@ -33,25 +33,25 @@ namespace ValraLin.SqlOrm
         }
         public static int DeleteWhere<T>(DsRecordFilter filter) where T : DsRecordBase
         {
-            DsRecordBase lijst = (DsRecordBase)Activator.CreateInstance(typeof(T));
+            DsRecordBase record = (DsRecordBase)Activator.CreateInstance(typeof(T));
             try
             {
-                lijst.Select = "DELETE [" + lijst.TableName + "]";
+                record.Select = "DELETE [" + record.TableName + "]";
                 if (filter != null)
                 {
                     filter.OrderByFullString = string.Empty;
                 }
-                lijst.Open(filter);
-                return lijst.ExecuteNonQuery();
+                record.Open(filter);
+                return record.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
-                lijst.Exception = ex;
+                record.Exception = ex;
                 throw;
             }
             finally
             {
-                lijst.Close();
+                record.Close();
             }
         }
 

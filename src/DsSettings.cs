@@ -76,8 +76,7 @@ namespace ValraLin.SqlOrm
                 string json = JsonConvert.SerializeObject(Creator, Formatting.Indented);
                 File.WriteAllText(file, json);
                 file = Path.Combine(projectPath, DsConstants.ConfigFileX);
-                string json2 = Encryption.Encrypt(json);               
-                File.WriteAllText(file, json2);                
+                File.WriteAllText(file, Encryption.Encrypt(json));
             }
             catch (Exception ex)
             {

@@ -343,7 +343,7 @@ namespace <#ModelsNameSpace#>
             // occurrence, so Delete, Exists, Get and the static Delete all use the same key
             // columns.
             TextBuilder.Replace("<#PRIMARYKEYFILTER#>", fieldPrimaryFilter.ToString());
-            TextBuilder.Replace("<#PRIMARYKEYPROPERTIES#>", execParameters.ToString());
+            TextBuilder.Replace("<#PRIMARYKEYPROPERTIES#>", execParameters);
             TextBuilder.Replace("<#COMMANDPARAMETERS#>", fieldKeys.ToString());
             TextBuilder.Replace("<#INSERTFIELDS#>", insertFields.ToString());
             TextBuilder.Replace("<#INSERTVALUES#>", parameters.ToString());
